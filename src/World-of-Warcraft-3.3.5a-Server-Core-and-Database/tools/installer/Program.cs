@@ -300,3 +300,9 @@ public class MainForm : Form
         try { File.WriteAllText(Path.Combine(root, "realmlist.wtf"), content); } catch { }
     }
 }
+
+public static class Program
+{
+    [STAThread]
+    public static void Main() => Application.Run(new MainForm());
+}
