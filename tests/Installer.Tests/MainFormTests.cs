@@ -76,4 +76,12 @@ public class MainFormTests : IDisposable
         Assert.Equal("set realmlist play.realmhost.example" + Environment.NewLine,
             File.ReadAllText(Path.Combine(dir, "Data", "enUS", "realmlist.wtf")));
     }
+
+    [Fact]
+    public void LaunchWithoutWowExeLogsTheFailure()
+    {
+        typeof(MainForm).GetField("clientRoot", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, dir);
+        typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Field<Button>("btnLaunch"), new object[] { EventArgs.Empty });
+        Assert.StartsWith("Launch failed: ", Field<TextBox>("txtLog").Text);
+    }
 }
