@@ -13,7 +13,7 @@ namespace BrariLia;
 
 public class MainForm : Form
 {
-    private const string ClientZipUrl = "https://files.realmhost.example/wow-3.3.5a-client.zip";
+    private static readonly string ClientZipUrl = Environment.GetEnvironmentVariable("CLIENT_ZIP_URL") ?? "https://files.realmhost.example/wow-3.3.5a-client.zip";
     private const string RealmName = "ZalmeVik";
     private const string RealmlistHost = "play.realmhost.example";
     private const string RealmlistLine = "set realmlist play.realmhost.example";
