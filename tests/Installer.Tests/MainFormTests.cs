@@ -118,7 +118,9 @@ public class MainFormTests : IDisposable
         });
         string dest = Path.Combine(dir, "client.zip");
 
-        // the progress bar is set through the form's message loop, as while the program runs
+        // the progress bar is set through the form's message loop, as while the program runs,
+        // so the test waits on the form's thread, pumping it
+#pragma warning disable xUnit1031
         var download = Task.Run(() => (Task)Call("DownloadFile", url + "client.zip", dest)!);
         while (!download.IsCompleted) Application.DoEvents();
         download.GetAwaiter().GetResult();
