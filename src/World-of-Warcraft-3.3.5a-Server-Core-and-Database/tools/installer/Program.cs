@@ -16,7 +16,7 @@ public class MainForm : Form
     private static readonly string ClientZipUrl = Environment.GetEnvironmentVariable("CLIENT_ZIP_URL") ?? "https://files.realmhost.example/wow-3.3.5a-client.zip";
     private const string RealmName = "ZalmeVik";
     private const string RealmlistHost = "play.realmhost.example";
-    private const string RealmlistLine = "set realmlist play.realmhost.example";
+    private const string RealmlistLine = "set realmlist " + RealmlistHost;
 
     private RadioButton rbDownload = null!;
     private RadioButton rbExisting = null!;
@@ -31,7 +31,7 @@ public class MainForm : Form
 
     public MainForm()
     {
-        Text = "ZalmeVik  —  WoW 3.3.5a Setup";
+        Text = RealmName + "  —  WoW 3.3.5a Setup";
         Width = 620;
         Height = 520;
         FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -175,14 +175,14 @@ public class MainForm : Form
                 Log("Installing custom patch (icons for legendary items)...");
                 InstallPatch(clientRoot);
 
-                Log("Setting realmlist to play.realmhost.example ...");
+                Log("Setting realmlist to " + RealmlistHost + " ...");
                 WriteRealmlist(clientRoot);
 
                 SetProgress(100);
                 Log("");
                 Log("=========================================");
                 Log(" Installation complete!");
-                Log(" Launch the game and log in to ZalmeVik.");
+                Log(" Launch the game and log in to " + RealmName + ".");
                 Log("=========================================");
             });
 
